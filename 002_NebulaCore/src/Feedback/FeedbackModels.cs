@@ -30,3 +30,11 @@ public sealed class FeedbackResult
     internal static FeedbackResult Delivered() => new() { Sent = true };
     internal static FeedbackResult Fallback(string mailtoUri) => new() { Sent = false, MailtoUri = mailtoUri };
 }
+
+/// <summary>What a feedback message is about. The dialog says BugReport and the client Bug: one member.</summary>
+public enum FeedbackCategory
+{
+    Feedback,
+    Bug,
+    BugReport = Bug,
+}
