@@ -160,7 +160,7 @@ public sealed class FeedbackWindow : Window
         ShowStatus(
             opened
                 ? "We couldn't reach the feedback service, so your mail client opened with your message ready to send."
-                : "We couldn't reach the feedback service. Please email support@feedback.example directly.",
+                : $"We couldn't reach the feedback service. Please email {FeedbackClient.SupportEmail} directly.",
             DialogStyle.Warn);
         _sendBtn.IsEnabled = true;
     }
