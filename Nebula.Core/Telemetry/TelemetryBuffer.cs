@@ -77,9 +77,9 @@ public sealed class TelemetryBuffer
                 // Sequence-stamped, zero-padded timestamp prefix keeps files
                 // chronologically sortable and avoids any clock-collision issue
                 // within a single process.
-                var seq = DateTime.UtcNow.Ticks.ToString("D19", CultureInfo.InvariantCulture) + "-" +
-                          (_seq++).ToString("D6", CultureInfo.InvariantCulture);
-                var path = Path.Combine(_dir, seq + FileExtension);
+                var name = DateTime.UtcNow.Ticks.ToString("D19", CultureInfo.InvariantCulture) + "-" +
+                           (_seq++).ToString("D6", CultureInfo.InvariantCulture);
+                var path = Path.Combine(_dir, name + FileExtension);
                 // Write to a temp file then rename so a crash mid-write never
                 // leaves a half-written event that poisons replay.
                 var tmp = path + ".tmp";
@@ -184,7 +184,7 @@ public sealed class TelemetryBuffer
         }
         if (overflow > 0)
         {
-            files = files.GetRange(Math.Max(0, overflow), files.Count - Math.Max(0, overflow));
+            files = files.GetRange(overflow, files.Count - overflow);
         }
 
         // 2) byte cap: evict oldest until the remaining set fits.
