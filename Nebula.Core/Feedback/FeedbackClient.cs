@@ -62,7 +62,7 @@ public static class FeedbackClient
         var version = request.Version ?? string.Empty;
         var subject = $"Nebula.NET feedback — v{version}";
         var body = (request.Message ?? string.Empty)
-                   + "\n\n----- details -----\nproduct: nebula\nversion: " + version
+                   + "\n\n----- details -----\nproduct: " + Product + "\nversion: " + version
                    + "\nos: " + (request.Os ?? string.Empty)
                    + "\ncategory: " + CategoryWire(request.Category);
         // EscapeDataString turns spaces into %20 and newlines into %0A, which mail clients decode
