@@ -53,8 +53,11 @@ public class FeedbackWindowTests
 
         using var failing = new TestRelay(500);
         Environment.SetEnvironmentVariable(FeedbackClient.UrlEnvVar, failing.Url);
-        (status, send) = Send("It crashed again");
-        Assert.StartsWith("We couldn't reach the feedback service", status.Text);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", ""); // no mail handler, so the status names the address
+        try { (status, send) = Send("It crashed again"); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Equal($"We couldn't reach the feedback service. Please email {FeedbackClient.SupportEmail} directly.", status.Text);
         Assert.True(send.IsEnabled);
     }
 }
